@@ -216,6 +216,7 @@ namespace BelneDor
         {
             CONNECTED,
             DISCONNECTED,
+            DEFAULT,
         }
         /// <summary>
         /// Callbacks run on the calling thread; a caller off the UI thread must marshal before
