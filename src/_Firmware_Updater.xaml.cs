@@ -117,14 +117,15 @@ namespace BelneDor
         private void InitPages()
         {
             mPageDic.Add("CONNECTION", "BelneDor.View.Page_Connection");
+            mPageDic.Add("MMI", "BelneDor.View.Page_MMI");
 
             foreach (KeyValuePair<string, string> keyValuePair in mPageDic)
             {
                 TreeViewItem tree_view_item = new TreeViewItem();
                 tree_view_item.Header = keyValuePair.Key;
-                // Tree items are built with handlers but never added to a visible tree; only the
-                // connection page is actually shown, below.
+                // Selecting an item shows its page; the connection page is shown first, below.
                 tree_view_item.Selected += Tree_view_item_Selected(tree_view_item, keyValuePair.Value);
+                PageTree.Items.Add(tree_view_item);
 
                 if (keyValuePair.Key != "CONNECTION")
                 {
@@ -210,6 +211,13 @@ namespace BelneDor
 
         private void SetPagesStatus(bool enable)
         {
+            foreach (TreeViewItem tree_view_item in PageTree.Items)
+            {
+                if ((string)tree_view_item.Header != "CONNECTION")
+                {
+                    tree_view_item.IsEnabled = enable;
+                }
+            }
         }
 
         public enum SituationType

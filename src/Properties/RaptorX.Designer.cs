@@ -30,5 +30,23 @@ namespace BelneDor.Properties {
                 return ((string)(this["releaseNotes"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("4660")]
+        public ushort vid {
+            get {
+                return ((ushort)(this["vid"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("43981")]
+        public ushort pid {
+            get {
+                return ((ushort)(this["pid"]));
+            }
+        }
     }
 }
