@@ -148,6 +148,22 @@ namespace BelneDor
         public static extern void GetSidetoneLevel();
 
         [DllImport(dll_path, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl,
+        EntryPoint = "SetSidetoneLevel")]
+        public static extern void SetSidetoneLevel(short level);
+
+        [DllImport(dll_path, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl,
+        EntryPoint = "GetAncSetting")]
+        public static extern void GetAncSetting();
+
+        /// <summary>
+        /// Sets the ANC filter and the gain of its kind; saveOrNot true also keeps them on the
+        /// device. Both ANC calls reply ANC_SETTING with the filter and that gain.
+        /// </summary>
+        [DllImport(dll_path, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl,
+        EntryPoint = "SetAncSetting")]
+        public static extern void SetAncSetting(int filter, int gain, bool saveOrNot);
+
+        [DllImport(dll_path, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl,
         EntryPoint = "GetDeviceInfo")]
         public static extern void GetDeviceInfo();
 

@@ -12,5 +12,6 @@ namespace BelneDor
         BATTERY_STATUS = 4,
         SIDETONE_LEVEL = 5,
         DEVICE_INFO = 6,
+        ANC_SETTING = 7,
     }
 }

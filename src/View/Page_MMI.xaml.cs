@@ -118,13 +118,13 @@ namespace BelneDor.View
                 sliderPassThruGain.Value = 0;
                 sliderSidetoneLevel.Value = 0;
 
-                // ANC Off corresponds to _ancFilterIndex 0, which is set next. It is checked only
-                // when not already checked.
+                // ANC Off corresponds to _ancFilterIndex 0, which is set first so that checking it
+                // sends nothing to the device. It is checked only when not already checked.
+                _ancFilterIndex = 0;
                 if (rdbAncOff.IsChecked != true)
                 {
                     rdbAncOff.IsChecked = true;
                 }
-                _ancFilterIndex = 0;
 
                 IsAncInitialized = false;
                 IsAncFilter = false;
@@ -760,6 +760,29 @@ namespace BelneDor.View
                                 setUiBtnEnableStatus(true);
                                 return;
                             }
+                            if (ri.msgID == MessageID.ANC_SETTING)
+                            {
+                                int gain = (int)ri.data2;
+                                // _ancFilterIndex is set before the radio button is checked, so
+                                // RadioButton_Checked sends nothing back to the device.
+                                _ancFilterIndex = (int)ri.data1;
+                                ancFilterButtons()[_ancFilterIndex].IsChecked = true;
+                                if (isAncFilter(_ancFilterIndex))
+                                {
+                                    sliderAncGain.Value = gain;
+                                    AncGainString = "Realtime ANC Gain: " + gain;
+                                }
+                                else if (_ancFilterIndex != 0)
+                                {
+                                    sliderPassThruGain.Value = gain;
+                                    PassThruGainString = "Realtime Pass Through Gain: " + gain;
+                                }
+                                IsAncInitialized = true;
+                                MessageAreaManager.Inst.SendMessage(1,
+                                    "SUCCESS: " + ri.msgID.ToString());
+                                setUiBtnEnableStatus(true);
+                                return;
+                            }
                             if (ri.msgID == MessageID.DEVICE_INFO)
                             {
                                 LibControl.DeviceInformation dev = new LibControl.DeviceInformation();
@@ -777,6 +800,14 @@ namespace BelneDor.View
                                     + (byteArrToString(dev2.deviceVid, 64) != "" ? ", " + byteArrToString(dev2.deviceVid, 64) : "");
                                 Pid = byteArrToString(dev.devicePid, 64)
                                     + (byteArrToString(dev2.devicePid, 64) != "" ? ", " + byteArrToString(dev2.devicePid, 64) : "");
+                                Mid = byteArrToString(dev.deviceMid, 64)
+                                    + (byteArrToString(dev2.deviceMid, 64) != "" ? ", " + byteArrToString(dev2.deviceMid, 64) : "");
+                                DeviceMac = byteArrToString(dev.deviceMAC, 64)
+                                    + (byteArrToString(dev2.deviceMAC, 64) != "" ? ", " + byteArrToString(dev2.deviceMAC, 64) : "");
+                                DeviceName = byteArrToString(dev.deviceName, 64)
+                                    + (byteArrToString(dev2.deviceName, 64) != "" ? ", " + byteArrToString(dev2.deviceName, 64) : "");
+                                DeviceUid = byteArrToString(dev.deviceUid, 64)
+                                    + (byteArrToString(dev2.deviceUid, 64) != "" ? ", " + byteArrToString(dev2.deviceUid, 64) : "");
                             }
                         }));
             }
@@ -889,12 +920,39 @@ namespace BelneDor.View
             LibControl.GetBatteryInfo();
         }
 
+        /// <summary>
+        /// Indexed by filter number: ANC Off 0, ANC 1/2/3 1/2/3, Pass Through 1/2/3 4/5/6, ANC 4 7.
+        /// </summary>
+        private RadioButton[] ancFilterButtons()
+        {
+            return new RadioButton[] { rdbAncOff, rdbAnc1, rdbAnc2, rdbAnc3, rdbPassthru1, rdbPassthru2, rdbPassthru3, rdbAnc4 };
+        }
+
+        private static bool isAncFilter(int filter)
+        {
+            return filter == 1 || filter == 2 || filter == 3 || filter == 7;
+        }
+
+        /// <summary>
+        /// The gain on the slider of the filter's kind; ANC Off has none.
+        /// </summary>
+        private int ancGainOf(int filter)
+        {
+            if (filter == 0)
+            {
+                return 0;
+            }
+            return (int)(isAncFilter(filter) ? sliderAncGain.Value : sliderPassThruGain.Value);
+        }
+
         private void btnGetAncSetting_Click(object sender, RoutedEventArgs e)
         {
+            LibControl.GetAncSetting();
         }
 
         private void btnSaveAncSetting_Click(object sender, RoutedEventArgs e)
         {
+            LibControl.SetAncSetting(_ancFilterIndex, ancGainOf(_ancFilterIndex), true);
         }
 
         private void btnGetSidetoneLevel_Click(object sender, RoutedEventArgs e)
@@ -903,18 +961,31 @@ namespace BelneDor.View
         }
         private void sliderAncGain_LostMouseCapture(object sender, MouseEventArgs e)
         {
+            LibControl.SetAncSetting(_ancFilterIndex, (int)sliderAncGain.Value, false);
         }
 
         private void sliderPassThruGain_LostMouseCapture(object sender, MouseEventArgs e)
         {
+            LibControl.SetAncSetting(_ancFilterIndex, (int)sliderPassThruGain.Value, false);
         }
 
+        /// <summary>
+        /// Only a filter other than the current one is sent: the ANC_SETTING reply and the reset
+        /// set _ancFilterIndex before they check a button.
+        /// </summary>
         private void RadioButton_Checked(object sender, RoutedEventArgs e)
         {
+            int filter = Array.IndexOf(ancFilterButtons(), sender);
+            if (filter < 0 || filter == _ancFilterIndex)
+            {
+                return;
+            }
+            LibControl.SetAncSetting(filter, ancGainOf(filter), false);
         }
 
         private void sliderSidetoneLevel_LostMouseCapture(object sender, MouseEventArgs e)
         {
+            LibControl.SetSidetoneLevel((short)sliderSidetoneLevel.Value);
         }
     }
 }

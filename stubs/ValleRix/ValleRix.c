@@ -19,7 +19,7 @@
 
 /* The numbers of MessageID and StatusCode in src/. */
 enum { DEVICE_TYPE = 1, AGENT_CHANNEL = 2, TWS_STATUS = 3, BATTERY_STATUS = 4, SIDETONE_LEVEL = 5,
-       DEVICE_INFO = 6 };
+       DEVICE_INFO = 6, ANC_SETTING = 7 };
 enum { STATUS_SUCCESS = 0, STATUS_FAIL = 1 };
 
 typedef struct {
@@ -46,6 +46,9 @@ typedef void (STDCALL *ApiResultCallback)(Result result);
 static char keys[MAX_KEYS][TEXT_SIZE], values[MAX_KEYS][TEXT_SIZE];
 static int key_count, is_open;
 static ApiResultCallback callback;
+static char device_path[1024];
+/* The open device's settings, taken from the file at initialize. */
+static int anc_filter, anc_gain, passthru_gain, sidetone_level;
 
 static const char *value_of(const char *key)
 {
@@ -66,6 +69,15 @@ static void copy_text(char *field, const char *key)
     strncpy(field, value_of(key), TEXT_SIZE - 1);
 }
 
+static void set_number(const char *key, int number)
+{
+    int i = 0;
+    while (i < key_count && strcmp(keys[i], key) != 0) i++;
+    if (i == MAX_KEYS) return;
+    if (i == key_count) snprintf(keys[key_count++], TEXT_SIZE, "%s", key);
+    snprintf(values[i], TEXT_SIZE, "%d", number);
+}
+
 /* Reads the device file into keys and values; 0 when there is no such file. */
 static int load(const char *path)
 {
@@ -84,6 +96,15 @@ static int load(const char *path)
     }
     fclose(file);
     return 1;
+}
+
+/* Writes keys and values back to the device file. */
+static void save(void)
+{
+    FILE *file = fopen(device_path, "w");
+    if (!file) return;
+    for (int i = 0; i < key_count; i++) fprintf(file, "%s=%s\n", keys[i], values[i]);
+    fclose(file);
 }
 
 static void reply(int msgID, int statusCode, double extra1, double extra2, const char *text)
@@ -117,7 +138,13 @@ EXPORT void STDCALL registerUpdateApiResultCallback(ApiResultCallback cb)
 
 EXPORT int initialize(unsigned short vid, unsigned short pid)
 {
-    is_open = load(getenv("VALLERIX_DEVICE")) && number_of("vid") == vid && number_of("pid") == pid;
+    const char *path = getenv("VALLERIX_DEVICE");
+    snprintf(device_path, sizeof device_path, "%s", path ? path : "");
+    is_open = load(path) && number_of("vid") == vid && number_of("pid") == pid;
+    anc_filter = number_of("anc_filter");
+    anc_gain = number_of("anc_gain");
+    passthru_gain = number_of("passthru_gain");
+    sidetone_level = number_of("sidetone_level");
     return is_open ? STATUS_SUCCESS : STATUS_FAIL;
 }
 
@@ -148,7 +175,42 @@ EXPORT void GetBatteryInfo(void)
 
 EXPORT void GetSidetoneLevel(void)
 {
-    reply_numbers(SIDETONE_LEVEL, number_of("sidetone_level"), 0);
+    reply_numbers(SIDETONE_LEVEL, sidetone_level, 0);
+}
+
+EXPORT void SetSidetoneLevel(short level)
+{
+    if (is_open) sidetone_level = level;
+    GetSidetoneLevel();
+}
+
+/* Filters 1, 2, 3 and 7 are ANC, 4 to 6 pass-through, 0 is off. */
+static int is_anc_filter(int filter)
+{
+    return filter == 1 || filter == 2 || filter == 3 || filter == 7;
+}
+
+EXPORT void GetAncSetting(void)
+{
+    int gain = anc_filter == 0 ? 0 : is_anc_filter(anc_filter) ? anc_gain : passthru_gain;
+    reply_numbers(ANC_SETTING, anc_filter, gain);
+}
+
+/* saveOrNot is a 4-byte BOOL, as .NET marshals bool. */
+EXPORT void SetAncSetting(int filter, int gain, int saveOrNot)
+{
+    if (is_open) {
+        anc_filter = filter;
+        if (is_anc_filter(filter)) anc_gain = gain;
+        else if (filter != 0) passthru_gain = gain;
+        if (saveOrNot) {
+            set_number("anc_filter", anc_filter);
+            set_number("anc_gain", anc_gain);
+            set_number("passthru_gain", passthru_gain);
+            save();
+        }
+    }
+    GetAncSetting();
 }
 
 EXPORT void GetDeviceInfo(void)

@@ -123,6 +123,42 @@ namespace BelneDor.Tests
         }
 
         [Fact]
+        public void AncSettingHoldsOnlyWhenSaved()
+        {
+            Connect("anc_filter=0\nanc_gain=3\npassthru_gain=6\n");
+            LibControl.SetAncSetting(2, 8, false);
+            LibControl.GetAncSetting();
+            NextReply(MessageID.ANC_SETTING);
+            LibControl.Result anc = NextReply(MessageID.ANC_SETTING);
+            Assert.Equal(2, anc.extra1);
+            Assert.Equal(8, anc.extra2);
+
+            LibControl.close();
+            Assert.Equal((int)StatusCode.STATUS_SUCCESS, LibControl.initialize(Vid, Pid));
+            LibControl.GetAncSetting();
+            Assert.Equal(0, NextReply(MessageID.ANC_SETTING).extra1);
+
+            LibControl.SetAncSetting(5, 4, true);
+            NextReply(MessageID.ANC_SETTING);
+            LibControl.close();
+            Assert.Equal((int)StatusCode.STATUS_SUCCESS, LibControl.initialize(Vid, Pid));
+            LibControl.GetAncSetting();
+            anc = NextReply(MessageID.ANC_SETTING);
+            Assert.Equal(5, anc.extra1);
+            Assert.Equal(4, anc.extra2);
+        }
+
+        [Fact]
+        public void SidetoneLevelIsSet()
+        {
+            Connect("sidetone_level=-10\n");
+            LibControl.SetSidetoneLevel(-25);
+            Assert.Equal(-25, NextReply(MessageID.SIDETONE_LEVEL).extra1);
+            LibControl.GetSidetoneLevel();
+            Assert.Equal(-25, NextReply(MessageID.SIDETONE_LEVEL).extra1);
+        }
+
+        [Fact]
         public void RequestWithoutDeviceFailsWithReason()
         {
             Connect("battery_left=80\n");
