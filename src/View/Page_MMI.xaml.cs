@@ -794,23 +794,22 @@ namespace BelneDor.View
                                 // decodes to non-empty text: firmware "1.0" and "1.1" give "1.0,
                                 // 1.1", and "1.0" with an empty second field gives "1.0". Each
                                 // field is read as at most 64 bytes.
-                                FwVersion = byteArrToString(dev.firmwareVer, 64)
-                                    + (byteArrToString(dev2.firmwareVer, 64) != "" ? ", " + byteArrToString(dev2.firmwareVer, 64) : "");
-                                Vid = byteArrToString(dev.deviceVid, 64)
-                                    + (byteArrToString(dev2.deviceVid, 64) != "" ? ", " + byteArrToString(dev2.deviceVid, 64) : "");
-                                Pid = byteArrToString(dev.devicePid, 64)
-                                    + (byteArrToString(dev2.devicePid, 64) != "" ? ", " + byteArrToString(dev2.devicePid, 64) : "");
-                                Mid = byteArrToString(dev.deviceMid, 64)
-                                    + (byteArrToString(dev2.deviceMid, 64) != "" ? ", " + byteArrToString(dev2.deviceMid, 64) : "");
-                                DeviceMac = byteArrToString(dev.deviceMAC, 64)
-                                    + (byteArrToString(dev2.deviceMAC, 64) != "" ? ", " + byteArrToString(dev2.deviceMAC, 64) : "");
-                                DeviceName = byteArrToString(dev.deviceName, 64)
-                                    + (byteArrToString(dev2.deviceName, 64) != "" ? ", " + byteArrToString(dev2.deviceName, 64) : "");
-                                DeviceUid = byteArrToString(dev.deviceUid, 64)
-                                    + (byteArrToString(dev2.deviceUid, 64) != "" ? ", " + byteArrToString(dev2.deviceUid, 64) : "");
+                                FwVersion = agentAndPartner(dev.firmwareVer, dev2.firmwareVer);
+                                Vid = agentAndPartner(dev.deviceVid, dev2.deviceVid);
+                                Pid = agentAndPartner(dev.devicePid, dev2.devicePid);
+                                Mid = agentAndPartner(dev.deviceMid, dev2.deviceMid);
+                                DeviceMac = agentAndPartner(dev.deviceMAC, dev2.deviceMAC);
+                                DeviceName = agentAndPartner(dev.deviceName, dev2.deviceName);
+                                DeviceUid = agentAndPartner(dev.deviceUid, dev2.deviceUid);
                             }
                         }));
             }
+        }
+
+        private string agentAndPartner(byte[] agent, byte[] partner)
+        {
+            string partnerText = byteArrToString(partner, 64);
+            return byteArrToString(agent, 64) + (partnerText != "" ? ", " + partnerText : "");
         }
 
         /// <summary>
@@ -876,7 +875,7 @@ namespace BelneDor.View
                                    IsAncFilter = false;
                                    IsPassthruFilter = false;
                                }
-                               else if (_ancFilterIndex == 1 || _ancFilterIndex == 2 || _ancFilterIndex == 3 || _ancFilterIndex == 7)
+                               else if (isAncFilter(_ancFilterIndex))
                                {
                                    IsAncFilter = true;
                                    IsPassthruFilter = false;

@@ -50,11 +50,18 @@ static char device_path[1024];
 /* The open device's settings, taken from the file at initialize. */
 static int anc_filter, anc_gain, passthru_gain, sidetone_level;
 
+/* The key's index, or key_count when the file has no such key. */
+static int index_of(const char *key)
+{
+    int i = 0;
+    while (i < key_count && strcmp(keys[i], key) != 0) i++;
+    return i;
+}
+
 static const char *value_of(const char *key)
 {
-    for (int i = 0; i < key_count; i++)
-        if (strcmp(keys[i], key) == 0) return values[i];
-    return "";
+    int i = index_of(key);
+    return i < key_count ? values[i] : "";
 }
 
 /* Decimal, or hexadecimal with 0x. */
@@ -64,15 +71,9 @@ static int number_of(const char *key)
     return (int)strtol(value, NULL, strncmp(value, "0x", 2) == 0 ? 16 : 10);
 }
 
-static void copy_text(char *field, const char *key)
-{
-    strncpy(field, value_of(key), TEXT_SIZE - 1);
-}
-
 static void set_number(const char *key, int number)
 {
-    int i = 0;
-    while (i < key_count && strcmp(keys[i], key) != 0) i++;
+    int i = index_of(key);
     if (i == MAX_KEYS) return;
     if (i == key_count) snprintf(keys[key_count++], TEXT_SIZE, "%s", key);
     snprintf(values[i], TEXT_SIZE, "%d", number);
@@ -120,15 +121,10 @@ static void reply(int msgID, int statusCode, double extra1, double extra2, const
 }
 
 /* A request while no device is open fails with a reason. */
-static int is_device_open(int msgID)
-{
-    if (!is_open) reply(msgID, STATUS_FAIL, 0, 0, "device not connected");
-    return is_open;
-}
-
 static void reply_numbers(int msgID, double extra1, double extra2)
 {
-    if (is_device_open(msgID)) reply(msgID, STATUS_SUCCESS, extra1, extra2, "");
+    if (is_open) reply(msgID, STATUS_SUCCESS, extra1, extra2, "");
+    else reply(msgID, STATUS_FAIL, 0, 0, "device not connected");
 }
 
 EXPORT void STDCALL registerUpdateApiResultCallback(ApiResultCallback cb)
@@ -228,7 +224,7 @@ static void fill_device_information(DeviceInformation *info, const char *prefix)
     memset(info, 0, sizeof *info);
     for (int i = 0; i < 7; i++) {
         snprintf(key, sizeof key, "%s%s", prefix, names[i]);
-        copy_text(fields[i], key);
+        strncpy(fields[i], value_of(key), TEXT_SIZE - 1);
     }
 }
 
