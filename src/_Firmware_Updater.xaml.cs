@@ -23,9 +23,9 @@ namespace BelneDor
 
         /// <summary>
         /// Resolved from the working directory, not the executable location, so it changes with how
-        /// the program is launched.
+        /// the program is launched. Null when the working directory has no folder two levels up.
         /// </summary>
-        public string parentPath = System.IO.Directory.GetParent(System.IO.Directory.GetCurrentDirectory()).Parent.FullName;
+        public string parentPath = System.IO.Directory.GetParent(System.IO.Directory.GetCurrentDirectory())?.Parent?.FullName;
         public static MainWindow Current;
 
         private readonly Dictionary<string, string> mPageDic = new Dictionary<string, string>();

@@ -499,7 +499,10 @@ namespace BelneDor.View
         {
             stopMsgThread();
 
-            resultQueue.Clear();
+            lock (mLock)
+            {
+                resultQueue.Clear();
+            }
             isRunning = true;
 
             mMsgProcessThread = new Thread(updateMsg);
