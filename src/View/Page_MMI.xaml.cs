@@ -14,7 +14,7 @@ namespace BelneDor.View
     {
         private MainWindow root = MainWindow.Current;
         private string TAG = "MMI_UI";
-        private static LibControl.SDK_ApiResultCallback render = null;
+        private static LibControl.SDK_ApiResultCallback apiResultCallback = null;
 
         private bool _isInitialized = false;
         private int _ancFilterIndex = 0;
@@ -145,8 +145,8 @@ namespace BelneDor.View
         /// </summary>
         public void registerUiResultCallback()
         {
-            render = new LibControl.SDK_ApiResultCallback(updateResult);
-            LibControl.registerUpdateApiResultCallback(render);
+            apiResultCallback = new LibControl.SDK_ApiResultCallback(updateResult);
+            LibControl.registerUpdateApiResultCallback(apiResultCallback);
         }
 
         public void unregisterUiResultCallback()
@@ -627,8 +627,7 @@ namespace BelneDor.View
 
                             if (ri.msgID == MessageID.DEVICE_TYPE)
                             {
-                                int v = (int)ri.data1;
-                                GardavexDeviceType type = (GardavexDeviceType)v;
+                                GardavexDeviceType type = (GardavexDeviceType)(int)ri.data1;
                                 // A lEFT_ON_HEAD device reports a single battery level. The left
                                 // row is relabelled "Level", and IsEarbudsDevice switches
                                 // BATTERY_STATUS to the one-value path.
@@ -654,11 +653,10 @@ namespace BelneDor.View
 
                             if (ri.msgID == MessageID.AGENT_CHANNEL)
                             {
-                                int v = (int)ri.data1;
-                                GardavexAudioChannel type = (GardavexAudioChannel)v;
+                                GardavexAudioChannel channel = (GardavexAudioChannel)(int)ri.data1;
                                 // Any channel value other than RIGHT counts as left. The partner
                                 // is always shown as the opposite side.
-                                _isAgentRight = type == GardavexAudioChannel.RIGHT;
+                                _isAgentRight = channel == GardavexAudioChannel.RIGHT;
 
                                 AgentChannel = _isAgentRight ? "RIGHT" : "LEFT";
                                 PartnerChannel = !_isAgentRight ? "RIGHT" : "LEFT";
@@ -669,12 +667,11 @@ namespace BelneDor.View
 
                             if (ri.msgID == MessageID.TWS_STATUS)
                             {
-                                int v = (int)ri.data1;
-                                GardavexConnectionStatus type = (GardavexConnectionStatus)v;
+                                GardavexConnectionStatus status = (GardavexConnectionStatus)(int)ri.data1;
                                 // Any status other than CONNECTED is shown as DISCONNECTED. The
                                 // flag also decides whether BATTERY_STATUS shows the partner's
                                 // level or "NA".
-                                _isPartnerExisit = type == GardavexConnectionStatus.CONNECTED;
+                                _isPartnerExisit = status == GardavexConnectionStatus.CONNECTED;
                                 if (_isPartnerExisit)
                                 {
                                     TwsConnectionStatus = "CONNECTED";
@@ -788,22 +785,22 @@ namespace BelneDor.View
                             }
                             if (ri.msgID == MessageID.DEVICE_INFO)
                             {
-                                LibControl.DeviceInformation dev = new LibControl.DeviceInformation();
-                                LibControl.DeviceInformation dev2 = new LibControl.DeviceInformation();
+                                LibControl.DeviceInformation agentInfo;
+                                LibControl.DeviceInformation partnerInfo;
 
-                                LibControl.GetDeviceInfoString(out dev, out dev2);
+                                LibControl.GetDeviceInfoString(out agentInfo, out partnerInfo);
 
                                 // The second device's field is appended after ", " only when it
                                 // decodes to non-empty text: firmware "1.0" and "1.1" give "1.0,
                                 // 1.1", and "1.0" with an empty second field gives "1.0". Each
                                 // field is read as at most 64 bytes.
-                                FwVersion = agentAndPartner(dev.firmwareVer, dev2.firmwareVer);
-                                Vid = agentAndPartner(dev.deviceVid, dev2.deviceVid);
-                                Pid = agentAndPartner(dev.devicePid, dev2.devicePid);
-                                Mid = agentAndPartner(dev.deviceMid, dev2.deviceMid);
-                                DeviceMac = agentAndPartner(dev.deviceMAC, dev2.deviceMAC);
-                                DeviceName = agentAndPartner(dev.deviceName, dev2.deviceName);
-                                DeviceUid = agentAndPartner(dev.deviceUid, dev2.deviceUid);
+                                FwVersion = agentAndPartner(agentInfo.firmwareVer, partnerInfo.firmwareVer);
+                                Vid = agentAndPartner(agentInfo.deviceVid, partnerInfo.deviceVid);
+                                Pid = agentAndPartner(agentInfo.devicePid, partnerInfo.devicePid);
+                                Mid = agentAndPartner(agentInfo.deviceMid, partnerInfo.deviceMid);
+                                DeviceMac = agentAndPartner(agentInfo.deviceMAC, partnerInfo.deviceMAC);
+                                DeviceName = agentAndPartner(agentInfo.deviceName, partnerInfo.deviceName);
+                                DeviceUid = agentAndPartner(agentInfo.deviceUid, partnerInfo.deviceUid);
                             }
                         }));
             }
