@@ -150,7 +150,7 @@ namespace BelneDor
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(string.Format("{0}", (ex.Message + ex.StackTrace)));
+                    MessageBox.Show(ex.Message + ex.StackTrace);
                 }
             });
         }
@@ -195,8 +195,7 @@ namespace BelneDor
             Type type = Type.GetType(page_class_name);
             if (type == null) throw new Exception(string.Format("Class name \"{0}\" is not a Type", page_class_name));
             if (!typeof(UserControl).IsAssignableFrom(type)) throw new Exception(string.Format("Class \"{0}\" is not a UserControl", page_class_name));
-            UserControl o = Activator.CreateInstance(type) as UserControl;
-            return o;
+            return Activator.CreateInstance(type);
         }
 
         public delegate void UpdateUiCallback(SituationType type);
